@@ -198,6 +198,9 @@ namespace CSWebCGISvr
                         outStream.Write(output, 0, output.Length);
                         outStream.Close();
                     }
+                }else{
+                    response.StatusCode = (int)HttpStatusCode.NotFound;
+                    response.Close();
                 }
             }else{
                 _action = StrKeyValue(documentContents, "action");
