@@ -46,6 +46,7 @@ namespace CSWebCGISvr.Tests
         {
             server.Kill(true);
             server.WaitForExit();
+            Directory.Delete(Folder, true);
         }
     }
 
