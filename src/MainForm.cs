@@ -148,7 +148,7 @@ namespace CSWebCGISvr
             backgroundWorker1.ReportProgress(1, request.RawUrl);
             _SaveLog("request.RawUrl="+request.RawUrl);
             backgroundWorker1.ReportProgress(1, "[request.AcceptTypes]");
-            backgroundWorker1.ReportProgress(1, string.Join("\n", request.AcceptTypes));
+            backgroundWorker1.ReportProgress(1, string.Join("\n", request.AcceptTypes ?? new string[0]));
             backgroundWorker1.ReportProgress(1, "[request.HttpMethod]");
             backgroundWorker1.ReportProgress(1, request.HttpMethod);
             _SaveLog("request.HttpMethod=" + request.HttpMethod);
@@ -195,8 +195,15 @@ namespace CSWebCGISvr
                         response.ContentType = "image/jpg";
                         response.ContentLength64 = output.Length;
                         Stream outStream = response.OutputStream;
-                        outStream.Write(output, 0, output.Length);
-                        outStream.Close();
+                        try
+                        {
+                            outStream.Write(output, 0, output.Length);
+                            outStream.Close();
+                        }
+                        catch (Exception)
+                        {
+                            response.Abort();
+                        }
                     }
                 }else{
                     response.StatusCode = (int)HttpStatusCode.NotFound;
@@ -209,96 +216,103 @@ namespace CSWebCGISvr
                     htm_str = GetHtml_Login(param_str);
                 }
                 if(_action!="") {
+                    lock (MemDataset1) {
+                        // Login process start
+                        if(_action=="login") {
+                            string _usr = StrKeyValue(documentContents, "usr").Trim();
+                            string _pwd = StrKeyValue(documentContents, "pwd").Trim();
+                            if(Chk_Login(_usr, _pwd))
+                            {
+                                _InstanceID = Guid.NewGuid().ToString("N");
+                                param_str = "InstanceID="+_InstanceID+"&PageID=1";
+                                MakeUserMenuDataSet(_InstanceID);
 
-                    // Login process start
-                    if(_action=="login") {
-                        string _usr = StrKeyValue(documentContents, "usr").Trim();
-                        string _pwd = StrKeyValue(documentContents, "pwd").Trim();
-                        if(Chk_Login(_usr, _pwd))
-                        {
-                            _InstanceID = FormatDateTime("yyyymmddhhnnsszzz", DateTime.Now);
-                            param_str = "InstanceID="+_InstanceID+"&PageID=1";
-                            MakeUserMenuDataSet(_InstanceID);
-
-                            htm_str = GetHtml_Menu(param_str);
-                        }else{
-                            htm_str = GetHtml_LoginErr(param_str);
-                        }
-                    }
-
-                    // Menu process start
-                    if(_action=="menu") {
-                        _InstanceID = StrKeyValue(documentContents, "InstanceID");
-                        PageID = _StrToInt(StrKeyValue(documentContents, "PageID"));
-                        // 菜單上頁
-                        if(StrKeyValue(documentContents, "B1").ToString() != "") {
-                            UpdateUserMenuDataSet(_InstanceID, documentContents);
-                            PageID = PageID - 1;
-                            if (PageID < 1) {
-                                PageID = 1;
+                                htm_str = GetHtml_Menu(param_str);
+                            }else{
+                                htm_str = GetHtml_LoginErr(param_str);
                             }
-                            param_str = "InstanceID=" + _InstanceID + "&PageID=" + PageID;
-                            htm_str = GetHtml_Menu(param_str); 
                         }
-                        // 菜單下頁
-                        if(StrKeyValue(documentContents, "B2").ToString() != "") {
-                            UpdateUserMenuDataSet(_InstanceID, documentContents);
-                            PageID = PageID + 1;
-                            if (PageID > 1) {
-                                PageID = 1;
+
+                        // Menu process start
+                        if(_action=="menu") {
+                            _InstanceID = StrKeyValue(documentContents, "InstanceID");
+                            PageID = _StrToInt(StrKeyValue(documentContents, "PageID"));
+                            // 菜單上頁
+                            if(StrKeyValue(documentContents, "B1").ToString() != "") {
+                                UpdateUserMenuDataSet(_InstanceID, documentContents);
+                                PageID = PageID - 1;
+                                if (PageID < 1) {
+                                    PageID = 1;
+                                }
+                                param_str = "InstanceID=" + _InstanceID + "&PageID=" + PageID;
+                                htm_str = GetHtml_Menu(param_str); 
                             }
-                            param_str = "InstanceID=" + _InstanceID + "&PageID=" + PageID;
-                            htm_str = GetHtml_Menu(param_str); 
+                            // 菜單下頁
+                            if(StrKeyValue(documentContents, "B2").ToString() != "") {
+                                UpdateUserMenuDataSet(_InstanceID, documentContents);
+                                PageID = PageID + 1;
+                                if (PageID > 1) {
+                                    PageID = 1;
+                                }
+                                param_str = "InstanceID=" + _InstanceID + "&PageID=" + PageID;
+                                htm_str = GetHtml_Menu(param_str); 
+                            }
+                            // 交易取消
+                            if(StrKeyValue(documentContents, "B3").ToString() != "") {
+                                ResetUserMenuDataSet(_InstanceID);
+                                param_str = "InstanceID=" + _InstanceID + "&PageID=1";
+                                htm_str = GetHtml_Menu(param_str); 
+                            }
+                            // 清單小計
+                            if(StrKeyValue(documentContents, "B4").ToString() != "") {
+                                UpdateUserMenuDataSet(_InstanceID, documentContents);
+                                param_str = "InstanceID=" + _InstanceID;
+                                htm_str = GetHtml_SubTotal(param_str);
+                            }
                         }
-                        // 交易取消
-                        if(StrKeyValue(documentContents, "B3").ToString() != "") {
-                            ResetUserMenuDataSet(_InstanceID);
-                            param_str = "InstanceID=" + _InstanceID + "&PageID=1";
-                            htm_str = GetHtml_Menu(param_str); 
-                        }
-                        // 清單小計
-                        if(StrKeyValue(documentContents, "B4").ToString() != "") {
-                            UpdateUserMenuDataSet(_InstanceID, documentContents);
-                            param_str = "InstanceID=" + _InstanceID;
-                            htm_str = GetHtml_SubTotal(param_str);
+
+                        // SUBTOTAL start
+                        if(_action=="subtotal") {
+                            _InstanceID = StrKeyValue(documentContents, "InstanceID");
+                            // 小計
+                            if(StrKeyValue(documentContents, "B1").ToString() != "") {
+                                UpdateUserMenuDataSet(_InstanceID, documentContents);
+                                param_str = "InstanceID=" + _InstanceID;
+                                htm_str = GetHtml_SubTotal(param_str);
+                            }
+                            // 繼續點餐
+                            if(StrKeyValue(documentContents, "B2").ToString() != "") {
+                                UpdateUserMenuDataSet(_InstanceID, documentContents);
+                                param_str = "InstanceID=" + _InstanceID + "&PageID=1";
+                                htm_str = GetHtml_Menu(param_str); 
+                            }
+                            // 交易取消
+                            if(StrKeyValue(documentContents, "B3").ToString() != "") {
+                                ResetUserMenuDataSet(_InstanceID);
+                                param_str = "InstanceID=" + _InstanceID + "&PageID=1";
+                                htm_str = GetHtml_Menu(param_str); 
+                            }
+                            // 結帳完成
+                            if(StrKeyValue(documentContents, "B4").ToString() != "") {
+                                ResetUserMenuDataSet(_InstanceID);
+                                param_str = "InstanceID=" + _InstanceID + "&PageID=1";
+                                htm_str = GetHtml_Menu(param_str); 
+                            }
                         }
                     }
-
-                    // SUBTOTAL start
-                    if(_action=="subtotal") {
-                        _InstanceID = StrKeyValue(documentContents, "InstanceID");
-                        // 小計
-                        if(StrKeyValue(documentContents, "B1").ToString() != "") {
-                            UpdateUserMenuDataSet(_InstanceID, documentContents);
-                            param_str = "InstanceID=" + _InstanceID;
-                            htm_str = GetHtml_SubTotal(param_str);
-                        }
-                        // 繼續點餐
-                        if(StrKeyValue(documentContents, "B2").ToString() != "") {
-                            UpdateUserMenuDataSet(_InstanceID, documentContents);
-                            param_str = "InstanceID=" + _InstanceID + "&PageID=1";
-                            htm_str = GetHtml_Menu(param_str); 
-                        }
-                        // 交易取消
-                        if(StrKeyValue(documentContents, "B3").ToString() != "") {
-                            ResetUserMenuDataSet(_InstanceID);
-                            param_str = "InstanceID=" + _InstanceID + "&PageID=1";
-                            htm_str = GetHtml_Menu(param_str); 
-                        }
-                        // 結帳完成
-                        if(StrKeyValue(documentContents, "B4").ToString() != "") {
-                            ResetUserMenuDataSet(_InstanceID);
-                            param_str = "InstanceID=" + _InstanceID + "&PageID=1";
-                            htm_str = GetHtml_Menu(param_str); 
-                        }
-                    }
-
                 }
 
                 var buf = System.Text.Encoding.UTF8.GetBytes(htm_str);
                 Stream ResponseStream = response.OutputStream;
-                ResponseStream.Write(buf, 0, buf.Length);
-                ResponseStream.Close();
+                try
+                {
+                    ResponseStream.Write(buf, 0, buf.Length);
+                    ResponseStream.Close();
+                }
+                catch (Exception)
+                {
+                    response.Abort();
+                }
 
                 _SaveLog("Call ProcessHttpClient() End");
             }
@@ -384,11 +398,11 @@ namespace CSWebCGISvr
         private void _SaveLog(string log) {
             var _fn = "Log_" + FormatDateTime("yyyymmdd", DateTime.Now.Date) + ".log";
             var _time = DateTime.Now.ToString("yy-MM-dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
-            using (FileStream _file = new FileStream(_fn, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-            {
-                using (StreamWriter _log = new StreamWriter(_file, System.Text.Encoding.Default))
+            lock (LockFile) {
+                using (FileStream _file = new FileStream(_fn, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    lock (LockFile) {
+                    using (StreamWriter _log = new StreamWriter(_file, System.Text.Encoding.Default))
+                    {
                         _log.WriteLine(_time + " " + log);
                     }
                 }
@@ -641,7 +655,7 @@ namespace CSWebCGISvr
             }
             htmStr.Append("    </table>");
             htmStr.Append("    </center></div><p align=\"center\">");
-            htmStr.Append("    <input type=\"submit\" name=\"B1\" value=\"小計：" + sum.ToString() + "\"");
+            htmStr.Append("    <input type=\"submit\" name=\"B1\" value=\"小計：" + sum.ToString() + "\">");
             htmStr.Append("    <p align=\"center\">　</p>");
             htmStr.Append("    <p align=\"center\">　</p>");
             htmStr.Append("    <p align=\"center\">");

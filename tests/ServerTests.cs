@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CSWebCGISvr.Tests
@@ -16,7 +17,7 @@ namespace CSWebCGISvr.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "cswebcgisvr-" + Guid.NewGuid().ToString("N"));
         public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/"), Timeout = TimeSpan.FromSeconds(5) };
-        private readonly Process server;
+        public readonly Process Server;
 
         public ServerFixture()
         {
@@ -27,12 +28,12 @@ namespace CSWebCGISvr.Tests
             Directory.CreateDirectory(Folder);
             foreach (string f in Directory.GetFiles(Path.GetDirectoryName(exe))) File.Copy(f, Path.Combine(Folder, Path.GetFileName(f)));
             File.Copy(Path.Combine(Folder, "login.jpg"), Path.Combine(Folder, "03.jpg"));
-            server = Process.Start(new ProcessStartInfo("mono", "CSWebCGISvr.exe") { WorkingDirectory = Folder });
+            Server = Process.Start(new ProcessStartInfo("mono", "CSWebCGISvr.exe") { WorkingDirectory = Folder });
             Client.DefaultRequestHeaders.Accept.ParseAdd("text/html,*/*");
             for (DateTime end = DateTime.Now.AddSeconds(60); ; Thread.Sleep(500))
             {
                 try { Client.GetAsync("/").Result.EnsureSuccessStatusCode(); return; }
-                catch (Exception) when (DateTime.Now < end && !server.HasExited) { }
+                catch (Exception) when (DateTime.Now < end && !Server.HasExited) { }
             }
         }
 
@@ -44,8 +45,8 @@ namespace CSWebCGISvr.Tests
 
         public void Dispose()
         {
-            server.Kill(true);
-            server.WaitForExit();
+            Server.Kill(true);
+            Server.WaitForExit();
             Directory.Delete(Folder, true);
         }
     }
@@ -66,7 +67,7 @@ namespace CSWebCGISvr.Tests
 
         private static string Id(string html)
         {
-            return Regex.Match(html, "name=\"InstanceID\" value=\"(\\d+)\"").Groups[1].Value;
+            return Regex.Match(html, "name=\"InstanceID\" value=\"([0-9a-f]+)\"").Groups[1].Value;
         }
 
         private static string Qty(string menu, string item)
@@ -80,6 +81,10 @@ namespace CSWebCGISvr.Tests
             string html = app.Client.GetStringAsync("/").Result;
             Assert.Contains("<title>登入作業</title>", html);
             Assert.Contains("name=\"action\" value=\"login\"", html);
+            using (var bare = new HttpClient { Timeout = app.Client.Timeout })
+            {
+                Assert.Contains("<title>登入作業</title>", bare.GetStringAsync(app.Client.BaseAddress).Result);
+            }
         }
 
         [Fact]
@@ -91,6 +96,9 @@ namespace CSWebCGISvr.Tests
             foreach (string item in new[] { "01", "02", "03", "04", "05", "06" }) Assert.Equal("0", Qty(menu, item));
             Assert.Contains("<title>登入失敗</title>", app.Post("action=login", "usr=123", "pwd=457", "B2=登入"));
             Assert.Contains("<title>登入失敗</title>", app.Post("action=login", "usr=", "pwd=", "B2=登入"));
+            Task<HttpResponseMessage>[] tables = Enumerable.Range(0, 40).Select(i => app.Client.PostAsync("/",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "login", ["usr"] = "123", ["pwd"] = "456" }))).ToArray();
+            Assert.Equal(40, tables.Select(t => Id(t.Result.Content.ReadAsStringAsync().Result)).Where(id => id != "").Distinct().Count());
         }
 
         [Fact]
@@ -136,6 +144,9 @@ namespace CSWebCGISvr.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(app.Folder, "login.jpg")), jpg.Content.ReadAsByteArrayAsync().Result);
             Assert.Contains("<img src=\"03.jpg\"", Login());
             Assert.Equal(HttpStatusCode.NotFound, app.Client.GetAsync("/none.jpg").Result.StatusCode);
+            File.WriteAllBytes(Path.Combine(app.Folder, "big.jpg"), new byte[16 << 20]);
+            app.Client.GetAsync("/big.jpg", HttpCompletionOption.ResponseHeadersRead).Result.Dispose();
+            Assert.False(app.Server.WaitForExit(2000));
         }
 
         [Fact]
