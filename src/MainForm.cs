@@ -102,15 +102,15 @@ namespace CSWebCGISvr
 
         void BackgroundWorker1DoWork(object sender, DoWorkEventArgs e)
         {
-            HttpListener trackingServer = new HttpListener();
+            HttpListener httpListener = new HttpListener();
 			
 			try
 			{
-                trackingServer.Prefixes.Add("http://*:8080/");
-				trackingServer.Start();
+                httpListener.Prefixes.Add("http://*:8080/");
+				httpListener.Start();
 				while (true) 
 				{
-                    HttpListenerContext ctx = trackingServer.GetContext();
+                    HttpListenerContext ctx = httpListener.GetContext();
 					ThreadPool.QueueUserWorkItem(ProcessHttpClient, ctx);
 				}
 			}
@@ -120,7 +120,7 @@ namespace CSWebCGISvr
 			}
 			finally
 			{
-				trackingServer.Stop();
+				httpListener.Stop();
 			}
         }
 
