@@ -510,7 +510,7 @@ namespace CSWebCGISvr
         private string GetHtml_Menu(string param_str) {
             string InstanceID = StrKeyValue(param_str, "InstanceID").Trim();
             int PageID = _StrToInt(StrKeyValue(param_str, "PageID"));
-            string auto_favorites_pic_fn = "";
+            string pic_fn = "";
             System.Text.StringBuilder htmStr = new System.Text.StringBuilder();
             htmStr.Append("<html>");
             htmStr.Append("<head>");
@@ -544,9 +544,9 @@ namespace CSWebCGISvr
             foreach(DataRow _row in MemDataset1.Rows) {
                 if(_row["InstanceID"].ToString().Trim() == InstanceID.Trim()) {
                     htmStr.Append("        <tr>");
-                    auto_favorites_pic_fn = _row["BarcodeID"] + ".jpg";
-                    if(File.Exists(auto_favorites_pic_fn)) {
-                        htmStr.Append("            <td><img src=\"" + auto_favorites_pic_fn + "\" width=\"90\" height=\"55\"></td>");
+                    pic_fn = _row["BarcodeID"] + ".jpg";
+                    if(File.Exists(pic_fn)) {
+                        htmStr.Append("            <td><img src=\"" + pic_fn + "\" width=\"90\" height=\"55\"></td>");
                     }else{
                         htmStr.Append("            <td>　</td>");
                     }
