@@ -238,7 +238,7 @@ namespace CSWebCGISvr
                             _InstanceID = StrKeyValue(documentContents, "InstanceID");
                             PageID = _StrToInt(StrKeyValue(documentContents, "PageID"));
                             // 菜單上頁
-                            if(StrKeyValue(documentContents, "B1").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B1") != "") {
                                 UpdateUserMenuDataSet(_InstanceID, documentContents);
                                 PageID = PageID - 1;
                                 if (PageID < 1) {
@@ -248,7 +248,7 @@ namespace CSWebCGISvr
                                 htm_str = GetHtml_Menu(param_str); 
                             }
                             // 菜單下頁
-                            if(StrKeyValue(documentContents, "B2").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B2") != "") {
                                 UpdateUserMenuDataSet(_InstanceID, documentContents);
                                 PageID = PageID + 1;
                                 if (PageID > 1) {
@@ -258,13 +258,13 @@ namespace CSWebCGISvr
                                 htm_str = GetHtml_Menu(param_str); 
                             }
                             // 交易取消
-                            if(StrKeyValue(documentContents, "B3").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B3") != "") {
                                 ResetUserMenuDataSet(_InstanceID);
                                 param_str = "InstanceID=" + _InstanceID + "&PageID=1";
                                 htm_str = GetHtml_Menu(param_str); 
                             }
                             // 清單小計
-                            if(StrKeyValue(documentContents, "B4").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B4") != "") {
                                 UpdateUserMenuDataSet(_InstanceID, documentContents);
                                 param_str = "InstanceID=" + _InstanceID;
                                 htm_str = GetHtml_SubTotal(param_str);
@@ -275,25 +275,25 @@ namespace CSWebCGISvr
                         if(_action=="subtotal") {
                             _InstanceID = StrKeyValue(documentContents, "InstanceID");
                             // 小計
-                            if(StrKeyValue(documentContents, "B1").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B1") != "") {
                                 UpdateUserMenuDataSet(_InstanceID, documentContents);
                                 param_str = "InstanceID=" + _InstanceID;
                                 htm_str = GetHtml_SubTotal(param_str);
                             }
                             // 繼續點餐
-                            if(StrKeyValue(documentContents, "B2").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B2") != "") {
                                 UpdateUserMenuDataSet(_InstanceID, documentContents);
                                 param_str = "InstanceID=" + _InstanceID + "&PageID=1";
                                 htm_str = GetHtml_Menu(param_str); 
                             }
                             // 交易取消
-                            if(StrKeyValue(documentContents, "B3").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B3") != "") {
                                 ResetUserMenuDataSet(_InstanceID);
                                 param_str = "InstanceID=" + _InstanceID + "&PageID=1";
                                 htm_str = GetHtml_Menu(param_str); 
                             }
                             // 結帳完成
-                            if(StrKeyValue(documentContents, "B4").ToString() != "") {
+                            if(StrKeyValue(documentContents, "B4") != "") {
                                 ResetUserMenuDataSet(_InstanceID);
                                 param_str = "InstanceID=" + _InstanceID + "&PageID=1";
                                 htm_str = GetHtml_Menu(param_str); 
